@@ -47,7 +47,7 @@ public static class ApiService
     {
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, UsageUrl);
+            using var request = new HttpRequestMessage(HttpMethod.Get, ConfigurationService.BuildConfiguration()["UsageUrl"] ?? UsageUrl);
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             // TryAddWithoutValidation adds the beta value as given, without the typed header

@@ -386,12 +386,12 @@ internal static class Program
         }
         else if (OperatingSystem.IsMacOS())
         {
-            // Use "open" to launch the binary in a new Terminal window
-            var escapedPath = exePath.Replace("'", "'\\''");
+            // Use "open" to launch the binary in a new Terminal window; no shell parses the
+            // arguments, so the path is passed as one argument without quotes.
             var startInfo = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = "open",
-                Arguments = $"-a Terminal '{escapedPath}'",
+                ArgumentList = { "-a", "Terminal", exePath },
                 UseShellExecute = false,
                 WorkingDirectory = workingDir
             };
@@ -399,25 +399,25 @@ internal static class Program
         }
         else
         {
-            // Linux: try common terminal emulators
-            var escapedPath = exePath.Replace("'", "'\\''");
+            // Linux: try common terminal emulators, each given its flag and the path as separate
+            // arguments, since no shell parses them.
             var terminals = new[]
             {
-                ("gnome-terminal", $"-- '{escapedPath}'"),
-                ("konsole", $"-e '{escapedPath}'"),
-                ("xfce4-terminal", $"-e '{escapedPath}'"),
-                ("xterm", $"-e '{escapedPath}'"),
+                ("gnome-terminal", "--"),
+                ("konsole", "-e"),
+                ("xfce4-terminal", "-e"),
+                ("xterm", "-e"),
             };
             // Terminals are tried in order and the first that starts wins; one that is not
             // installed throws and the loop moves to the next.
-            foreach (var (term, args) in terminals)
+            foreach (var (term, flag) in terminals)
             {
                 try
                 {
                     var startInfo = new System.Diagnostics.ProcessStartInfo
                     {
                         FileName = term,
-                        Arguments = args,
+                        ArgumentList = { flag, exePath },
                         UseShellExecute = false,
                         WorkingDirectory = workingDir
                     };

@@ -68,6 +68,27 @@ public class JobTests
     }
 
     [Fact]
+    public void RefresherOpensInATerminalWindowAndSavesThePastedToken()
+    {
+        using var sandbox = new Sandbox();
+        sandbox.Env["ZAI_API_KEY"] = "key";
+        sandbox.Env["DISPLAY"] = Environment.GetEnvironmentVariable("DISPLAY"); // xvfb-run's, for the xterm window
+        var installDir = Directory.CreateDirectory(Path.Combine(sandbox.Home, "My Tools")).FullName;
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
+            File.Copy(file, Path.Combine(installDir, Path.GetFileName(file)));
+        // The window's terminal holds the status line's output open until the refresher ends, so
+        // the user's paste is typed into the window while the status line is read.
+        using var paste = Process.Start("timeout", ["30", "xdotool", "search", "--sync", "--class", "xterm", "windowfocus", "--sync", "%1", "type", ValidToken + "\n"])!;
+
+        var (code, line, _) = sandbox.Run(Path.Combine(installDir, StatusLine), """{"provider":"zai"}""");
+        Assert.Equal((0, "z.ai: token missing – follow instructions in the new window"), (code, line));
+        paste.WaitForExit();
+        Assert.Equal(0, paste.ExitCode);
+        Assert.Contains(ValidToken, File.ReadAllText(Path.Combine(sandbox.Home, ".claude", ".zai-credentials.json")));
+        Assert.False(File.Exists(Path.Combine(sandbox.CacheDir, "zai-refresh.lock")));
+    }
+
+    [Fact]
     public void DaemonFillsTheCacheAndStopsOnSigint()
     {
         using var sandbox = new Sandbox();

@@ -23,7 +23,7 @@ public sealed record Reply(int Status, string Body, string? RetryAfter = null);
 /// </summary>
 public sealed class Sandbox : IDisposable
 {
-    private static readonly string[] ClearedPrefixes = ["XDG_CACHE_HOME", "ZAI_", "Zai__", "CachePath", "Currency", "UsageUrl", "NO_COLOR"];
+    private static readonly string[] ClearedPrefixes = ["XDG_CACHE_HOME", "ZAI_", "Zai__", "CachePath", "Currency", "UsageUrl", "NO_COLOR", "DISPLAY"];
     private readonly HttpListener _listener = new();
     private readonly Dictionary<string, string?> _savedEnv = new();
 
@@ -130,7 +130,7 @@ public sealed class Sandbox : IDisposable
         process.StandardInput.Close();
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
-        Xunit.Assert.True(process.WaitForExit(30_000), exe + " did not exit");
+        Xunit.Assert.True(process.WaitForExit(30_000) && stdout.Wait(30_000), exe + " did not exit or close its output");
         return (process.ExitCode, stdout.Result, stderr.Result);
     }
 

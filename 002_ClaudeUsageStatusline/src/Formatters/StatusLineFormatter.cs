@@ -11,9 +11,9 @@ public static class StatusLineFormatter
 {
     /// <summary>
     /// Takes the first two numbers joined by "." or "-" as major.minor, so "model-4-5-2025" yields
-    /// "4.5".
+    /// "4.5"; a minor has at most two digits, so a date suffix as in "model-4-20250514" is not one.
     /// </summary>
-    private static readonly Regex VersionRegex = new Regex(@"(\d+)[.-](\d+)", RegexOptions.Compiled);
+    private static readonly Regex VersionRegex = new Regex(@"(\d+)[.-](\d{1,2})(?!\d)", RegexOptions.Compiled);
     /// <summary>
     /// Used only when no number pair exists, so "model-4" yields "4".
     /// </summary>

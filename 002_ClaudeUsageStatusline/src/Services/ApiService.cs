@@ -74,7 +74,7 @@ public static class ApiService
                     {
                         var diff = dt - DateTimeOffset.UtcNow;
                         retryTimeSpan = diff > TimeSpan.Zero ? diff : null;
-                        usedDefault = retryTimeSpan != null;
+                        usedDefault = true;
                     }
 
                     var ignoredTooSmall = false;

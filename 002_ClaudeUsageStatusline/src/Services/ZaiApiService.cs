@@ -62,8 +62,8 @@ public static class ZaiApiService
                 {
                     // Parse Retry-After as delta or date.
                     TimeSpan? retryAfter = null;
-                    // This records whether the header held a usable value, so the log can tell
-                    // "absent" apart from "unparseable".
+                    // This records whether the header held a value, so the log can tell "absent"
+                    // apart from "unparseable".
                     var rateLimitedHeaders = false;
                     if (resp.Headers.RetryAfter is { } retryAfterHeader)
                     {
@@ -79,9 +79,9 @@ public static class ZaiApiService
                                 ? dateRetryAfter - DateTimeOffset.UtcNow
                                 : (TimeSpan?)null;
                             retryAfter = retryAfterDelta;
-                            // A Retry-After date that is already in the past leaves the header
-                            // marked as unusable.
-                            rateLimitedHeaders = retryAfter is not null;
+                            // A Retry-After date that is already in the past is logged as
+                            // unparseable.
+                            rateLimitedHeaders = true;
                         }
                     }
                     var rateLimitFloored = false;

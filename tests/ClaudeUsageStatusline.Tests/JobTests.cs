@@ -73,6 +73,7 @@ public class JobTests
         using var sandbox = new Sandbox();
         sandbox.Env["ZAI_API_KEY"] = "key";
         sandbox.Env["DISPLAY"] = Environment.GetEnvironmentVariable("DISPLAY"); // xvfb-run's, for the xterm window
+        // Installed in a folder whose name has a space: the terminal must get the path as one argument.
         var installDir = Directory.CreateDirectory(Path.Combine(sandbox.Home, "My Tools")).FullName;
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
             File.Copy(file, Path.Combine(installDir, Path.GetFileName(file)));

@@ -36,8 +36,8 @@ internal static class Program
         {
             // Appends one line per start next to the executable, whatever logging level is
             // configured; a failure here is swallowed so the status line still prints.
-            var diagDir = System.IO.Path.Combine(AppContext.BaseDirectory, "startup-diagnostic.log");
-            System.IO.File.AppendAllText(diagDir,
+            var diagPath = System.IO.Path.Combine(AppContext.BaseDirectory, "startup-diagnostic.log");
+            System.IO.File.AppendAllText(diagPath,
                 $"{DateTime.Now:O} | Started | Args: {string.Join(" ", args)} | Stdin redirected: {Console.IsInputRedirected}\n");
         }
         catch { /* never break the statusline */ }

@@ -23,16 +23,16 @@ public static class StatusLineFormatter
     {
         var output = new List<string>();
 
-        var line1Parts = GetLine1Parts(data);
-        output.AddRange(line1Parts);
+        var directoryAndModelParts = GetDirectoryAndModelParts(data);
+        output.AddRange(directoryAndModelParts);
 
-        var line2Parts = GetLine2Parts(data);
-        output.AddRange(line2Parts);
+        var usageParts = GetUsageParts(data);
+        output.AddRange(usageParts);
 
         return string.Join(" | ", output);
     }
 
-    private static List<string> GetLine1Parts(StatusLineData data)
+    private static List<string> GetDirectoryAndModelParts(StatusLineData data)
     {
         var parts = new List<string>();
 
@@ -50,7 +50,7 @@ public static class StatusLineFormatter
         return parts;
     }
 
-    private static List<string> GetLine2Parts(StatusLineData data)
+    private static List<string> GetUsageParts(StatusLineData data)
     {
         var parts = new List<string>();
 
@@ -189,8 +189,8 @@ public static class StatusLineFormatter
         }
 
         // At 24 hours or more only whole hours are shown, so 50.5 hours becomes "50h".
-        var days = (int)timeRemaining.TotalHours;
-        return $"{days}h";
+        var wholeHours = (int)timeRemaining.TotalHours;
+        return $"{wholeHours}h";
     }
 
     private static string FormatModelShort(string model)

@@ -62,19 +62,19 @@ public static class ApiService
                 {
                     var retryAfter = resp.Headers.RetryAfter;
                     TimeSpan? retryTimeSpan = null;
-                    var usedDefault = false;
+                    var retryAfterPresent = false;
                     // Retry-After may be a number of seconds or an HTTP date; a date in the past
                     // gives no duration.
                     if (retryAfter?.Delta is TimeSpan ts)
                     {
                         retryTimeSpan = ts;
-                        usedDefault = true;
+                        retryAfterPresent = true;
                     }
                     else if (retryAfter?.Date is DateTimeOffset dt)
                     {
                         var diff = dt - DateTimeOffset.UtcNow;
                         retryTimeSpan = diff > TimeSpan.Zero ? diff : null;
-                        usedDefault = true;
+                        retryAfterPresent = true;
                     }
 
                     var ignoredTooSmall = false;
@@ -88,7 +88,7 @@ public static class ApiService
 
                     var retryLog = retryTimeSpan?.ToString()
                         ?? (ignoredTooSmall ? "discarded (< 30s floor)" :
-                            usedDefault ? "unparseable" : "absent");
+                            retryAfterPresent ? "unparseable" : "absent");
                     Logger.Warn("API rate limited (429). Retry-After: " + retryLog);
                     return ApiResult.RateLimited(retryTimeSpan);
                 }

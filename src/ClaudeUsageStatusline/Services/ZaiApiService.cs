@@ -64,13 +64,13 @@ public static class ZaiApiService
                     TimeSpan? retryAfter = null;
                     // This records whether the header held a value, so the log can tell "absent"
                     // apart from "unparseable".
-                    var rateLimitedHeaders = false;
+                    var retryAfterPresent = false;
                     if (resp.Headers.RetryAfter is { } retryAfterHeader)
                     {
                         if (retryAfterHeader.Delta is { } delta)
                         {
                             retryAfter = delta;
-                            rateLimitedHeaders = true;
+                            retryAfterPresent = true;
                         }
                         else if (retryAfterHeader.Date is { } dateRetryAfter)
                         {
@@ -81,7 +81,7 @@ public static class ZaiApiService
                             retryAfter = retryAfterDelta;
                             // A Retry-After date that is already in the past is logged as
                             // unparseable.
-                            rateLimitedHeaders = true;
+                            retryAfterPresent = true;
                         }
                     }
                     var rateLimitFloored = false;
@@ -95,7 +95,7 @@ public static class ZaiApiService
                         retryAfter = null;
                     }
                     var retryAfterLog = retryAfter?.ToString()
-                        ?? (rateLimitFloored ? "discarded (< 30s floor)" : rateLimitedHeaders ? "unparseable" : "absent");
+                        ?? (rateLimitFloored ? "discarded (< 30s floor)" : retryAfterPresent ? "unparseable" : "absent");
                     Logger.Warn("z.ai API rate limited (429). Retry-After: " + retryAfterLog);
                     return ApiResult.RateLimited(retryAfter);
                 }

@@ -36,8 +36,8 @@ internal static class Program
         {
             // Appends one line per start next to the executable, whatever logging level is
             // configured; a failure here is swallowed so the status line still prints.
-            var diagPath = System.IO.Path.Combine(AppContext.BaseDirectory, "startup-diagnostic.log");
-            System.IO.File.AppendAllText(diagPath,
+            var diagPath = Path.Combine(AppContext.BaseDirectory, "startup-diagnostic.log");
+            File.AppendAllText(diagPath,
                 $"{DateTime.Now:O} | Started | Args: {string.Join(" ", args)} | Stdin redirected: {Console.IsInputRedirected}\n");
         }
         catch { /* never break the statusline */ }
@@ -249,10 +249,9 @@ internal static class Program
         // "usd" and "USD" skip the rate lookup.
         if (displayBalance.HasValue && !string.Equals(nativeCurrency, displayCurrency, StringComparison.OrdinalIgnoreCase))
         {
-            var converted = await CurrencyService.ConvertAsync(
+            displayBalance = await CurrencyService.ConvertAsync(
                 displayBalance.Value, nativeCurrency, displayCurrency,
                 exchangeRateApi, exchangeRateCacheHours);
-            displayBalance = converted;
         }
 
         var zaiCurrencySymbol = CurrencyService.GetSymbol(displayCurrency);
@@ -278,7 +277,7 @@ internal static class Program
         // from printing.
         try
         {
-            var cacheDir = ClaudeUsageStatusline.Services.CacheService.GetCacheDirectory();
+            var cacheDir = CacheService.GetCacheDirectory();
             Directory.CreateDirectory(cacheDir);
 
             var lockPath = Path.Combine(cacheDir, "zai-refresh.lock");

@@ -23,11 +23,9 @@ public static class StatusLineFormatter
     {
         var output = new List<string>();
 
-        var directoryAndModelParts = GetDirectoryAndModelParts(data);
-        output.AddRange(directoryAndModelParts);
+        output.AddRange(GetDirectoryAndModelParts(data));
 
-        var usageParts = GetUsageParts(data);
-        output.AddRange(usageParts);
+        output.AddRange(GetUsageParts(data));
 
         return string.Join(" | ", output);
     }
@@ -38,13 +36,13 @@ public static class StatusLineFormatter
 
         if (!string.IsNullOrEmpty(data.CurrentDirectory))
         {
-            parts.Add(ColorFormatter.Colorize(data.CurrentDirectory, "\u001B[34m"));
+            parts.Add(ColorFormatter.Colorize(data.CurrentDirectory, ColorFormatter.Blue));
         }
 
         if (!string.IsNullOrEmpty(data.Model))
         {
             var modelShort = FormatModelShort(data.Model);
-            parts.Add(ColorFormatter.Colorize(modelShort, "\u001B[36m"));
+            parts.Add(ColorFormatter.Colorize(modelShort, ColorFormatter.Cyan));
         }
 
         return parts;
@@ -111,8 +109,8 @@ public static class StatusLineFormatter
             // A balance above 5 is green, above 1 is yellow, and anything else is red. So exactly
             // 5.00 is yellow and exactly 1.00 is red.
             var balanceColor = data.ZaiBalance.Value > 5
-                ? "\u001B[32m"
-                : (data.ZaiBalance.Value > 1 ? "\u001B[33m" : "\u001B[31m");
+                ? ColorFormatter.Green
+                : (data.ZaiBalance.Value > 1 ? ColorFormatter.Yellow : ColorFormatter.Red);
             parts.Add($"Bal: {ColorFormatter.Colorize($"{staleIndicator}{balanceStr}{currency}", balanceColor)}");
         }
 

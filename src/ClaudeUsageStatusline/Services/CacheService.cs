@@ -162,8 +162,6 @@ public static class CacheService
     /// </summary>
     internal static string GetCacheDirectory()
     {
-        string? basePath;
-
         // 1. Check CachePath from configuration (appsettings.json or env var)
         try
         {
@@ -180,7 +178,7 @@ public static class CacheService
         }
 
         // 2. Platform-specific standard cache locations
-        basePath = null;
+        string? basePath = null;
 
         if (OperatingSystem.IsWindows())
         {

@@ -75,10 +75,9 @@ public static class ZaiApiService
                         else if (retryAfterHeader.Date is { } dateRetryAfter)
                         {
                             // A date in the past yields no usable cooldown.
-                            var retryAfterDelta = dateRetryAfter > DateTimeOffset.UtcNow
+                            retryAfter = dateRetryAfter > DateTimeOffset.UtcNow
                                 ? dateRetryAfter - DateTimeOffset.UtcNow
-                                : (TimeSpan?)null;
-                            retryAfter = retryAfterDelta;
+                                : null;
                             // A Retry-After date that is already in the past is logged as
                             // unparseable.
                             retryAfterPresent = true;
